@@ -4,6 +4,16 @@ using System.Collections.Generic;
 namespace Resto.Front.Api.PiggyPlugin
 {
     /// <summary>
+    /// The last step the plugin took for an order.
+    /// </summary>
+    public enum State
+    {
+        None,
+        Closed,
+        Returned
+    }
+
+    /// <summary>
     /// One stored record per order, found through orderId. It is also sent whole to the other tills
     /// as JSON, so every property here must survive a JSON round trip.
     /// </summary>

@@ -71,6 +71,14 @@ namespace Resto.Front.Api.PiggyPlugin
     }
 
     /// <summary>
+    /// What ListStorage keys its items on.
+    /// </summary>
+    public interface IStorageItem
+    {
+        Guid orderId { get; }
+    }
+
+    /// <summary>
     /// Keeps a list of items keyed by orderId in one file. Several items may share an orderId.
     /// </summary>
     public class ListStorage<T> where T : IStorageItem

@@ -47,6 +47,12 @@ namespace Resto.Front.Api.PiggyPlugin.Properties {
             }
         }
         
+        internal static string AddReward {
+            get {
+                return ResourceManager.GetString("AddReward", resourceCulture);
+            }
+        }
+        
         internal static string AddVoucher {
             get {
                 return ResourceManager.GetString("AddVoucher", resourceCulture);
@@ -125,6 +131,12 @@ namespace Resto.Front.Api.PiggyPlugin.Properties {
             }
         }
         
+        internal static string Success {
+            get {
+                return ResourceManager.GetString("Success", resourceCulture);
+            }
+        }
+        
         internal static string TopUpPrepaidCard {
             get {
                 return ResourceManager.GetString("TopUpPrepaidCard", resourceCulture);
@@ -134,6 +146,12 @@ namespace Resto.Front.Api.PiggyPlugin.Properties {
         internal static string Voucher {
             get {
                 return ResourceManager.GetString("Voucher", resourceCulture);
+            }
+        }
+        
+        internal static string VoucherApplyed {
+            get {
+                return ResourceManager.GetString("VoucherApplyed", resourceCulture);
             }
         }
         
