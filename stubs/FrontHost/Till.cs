@@ -196,12 +196,15 @@ public sealed class Till : IOperationService, INotificationService, IIntegration
 
     private void Return()
     {
-        var order = orders.GetValueOrDefault(lastClosed ?? Guid.Empty) ?? throw new InvalidOperationException("No closed order");
+        var order = orders.GetValueOrDefault(lastClosed ?? Guid.Empty);
+        if (order?.Status != OrderStatus.Closed)
+        {
+            throw new InvalidOperationException("No closed order");
+        }
         foreach (var item in order.PaymentItems.Where(a => Processor(a.Type) != null))
         {
             Processor(item.Type).ReturnPayment(item.Sum, order.Id, item.Type.Id, item.Id, null, cashier, null, view, Context(item.Id));
         }
-        lastClosed = null;
         SetStatus(order.Id, OrderStatus.Returned);
         output.WriteLine("returned");
     }
