@@ -550,8 +550,11 @@ namespace Resto.Front.Api.PiggyPlugin
                         {
                             PluginContext.Log.Info($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift}");
                             reward.orderItemId = AddProductItem(os, order, reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key].ToString());
-                            if (reward.orderItemId != null && vm.ShowYesNoPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardRedeemedSuccesfully,Resto.Front.Api.PiggyPlugin.Properties.Resources.ChooseAnotherReward))
+                            reward.processed = reward.orderItemId != null;
+                            if (reward.processed && vm.ShowYesNoPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardRedeemedSuccesfully,Resto.Front.Api.PiggyPlugin.Properties.Resources.ChooseAnotherReward))
                             {
+                                data.rewards.Add(reward);
+                                PiggyPlugin.Storage.Save();
                                 continue;
                             }
 
@@ -619,7 +622,7 @@ namespace Resto.Front.Api.PiggyPlugin
                 voucher.type =  availableVoucherAttributes.Count > 1
                     ? vm.ShowChooserPopup($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.Voucher}:", voucherDetails.Select(x => x.Value).ToList(), a => a)
                         : availableVoucherAttributes.Count == 1
-                            ? availableVoucherAttributes[0].Value
+                            ? voucherDetails[availableVoucherAttributes[0].Key]
                             : string.Empty;
 
                 if (string.IsNullOrEmpty(voucher.type))
@@ -651,7 +654,7 @@ namespace Resto.Front.Api.PiggyPlugin
                         vm.ShowErrorPopup(error);
                     }
 
-                    data.vouchers.Add(new VoucherData { code = voucher.code });
+                    data.vouchers.Add(voucher);
                     PluginContext.Log.Info(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift + ": " + error);
                     if (!IsNullOrEmpty(error))
                     {
@@ -670,7 +673,6 @@ namespace Resto.Front.Api.PiggyPlugin
                             vm.ShowOkPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.Success, Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardRedeemedSuccesfully);
                             return;
                         }
-                        data.vouchers.Add(voucher);
                     }
                 }
 

@@ -99,7 +99,7 @@ namespace Resto.Front.Api.PiggyPlugin
                 // example, an order of 30 with 2500 cents on the card gives 25. The 100m keeps the
                 // division in decimal.
                 var amount = Math.Min(order.ResultSum, giftcardData.data.amount_in_cents/100m);
-                operationService.ChangePaymentItemSum(amount, 0, amount, paymentItem, order, operationService.AuthenticateByPin("<cashier-pin>"));
+                operationService.ChangePaymentItemSum(amount, 0, amount, paymentItem, order, operationService.AuthenticateByPin(Helper.defaultPin));
             }
         }
 

@@ -87,7 +87,7 @@ namespace Resto.Front.Api.PiggyPlugin
                 // Caps the payment line at what the balance covers. For example, an order of 30.00
                 // with 2500 cents on the balance gives min(30.00, 25.00) = 25.00.
                 var payment = Math.Min(order.ResultSum, d.contact.prepaid_balance.balance_in_cents / 100m);
-                operationService.ChangePaymentItemSum(payment, 0, payment, paymentItem, order, operationService.AuthenticateByPin("YOUR_PIN"));
+                operationService.ChangePaymentItemSum(payment, 0, payment, paymentItem, order, operationService.AuthenticateByPin(Helper.defaultPin));
             }
         }
 
