@@ -1,0 +1,56 @@
+using Resto.Front.Api.Data.Orders;
+using Xunit;
+
+namespace Resto.Front.Api.PiggyPlugin.Tests;
+
+/// <summary>
+/// The refusals and error paths that the jobs rest on.
+/// </summary>
+public class RuleTests : TillTest
+{
+    [Fact]
+    public void Payments_are_refused_for_an_empty_or_unknown_card_and_an_empty_prepaid_balance()
+    {
+        Run("add 100", "payment Piggy Gift Card", "GC-0", "payment Piggy Gift Card", "NOPE", "payment Piggy Prepaid", "ben@example.com");
+        Assert.Contains("error: Not enough amount", Output);
+        Assert.Contains("error: Gift card not found", Output);
+        Assert.Contains("error: Prepaid balance is 0", Output);
+        Assert.Empty(Payments);
+    }
+
+    [Fact]
+    public void A_failing_pay_cancels_the_payments_made_and_leaves_the_order_open()
+    {
+        Run("add 100", "payment Piggy Gift Card", "GC-10", "payment Piggy Gift Card", "GC-10", "close");
+        Assert.Contains("error: Not enough balance on the gift card", Output);
+        Assert.Equal(OrderStatus.Bill, Till.Order.Status);
+        Assert.Equal(1000, Card("GC-10"));
+    }
+
+    [Fact]
+    public void An_unknown_inactive_or_repeated_voucher_is_refused()
+    {
+        Run("add 100", "button", "anna@example.com", "4", "NOPE", "button", "4", "USED", "button", "4", "THREE", "button", "4", "THREE");
+        Assert.Equal(3, Output.Split("error: Voucher already exists").Length - 1);
+        Assert.Single(Record.vouchers);
+    }
+
+    [Fact]
+    public void A_cancelled_dialog_changes_nothing()
+    {
+        Run("add 100", "button", "", () => Assert.Null(Record), "button", "anna@example.com", "2", "");
+        Assert.False(Record.prepaid);
+        Assert.Equal(["100 12.50"], Items);
+    }
+
+    [Fact]
+    public void Storage_reads_back_its_file_and_starts_fresh_from_a_broken_one()
+    {
+        Run("button", "anna@example.com", "");
+        Run();
+        Assert.Equal("c-anna", Assert.Single(PiggyPlugin.Storage.GetAllData()).contact.uuid);
+        File.WriteAllText(Path.Combine(DataDirectory, "PiggyData.json"), "{ broken");
+        Run();
+        Assert.Empty(PiggyPlugin.Storage.GetAllData());
+    }
+}
