@@ -80,7 +80,8 @@ class PaymentContext : IPaymentDataContext
 }
 
 /// <summary>
-/// Queues order changes until the till's SubmitChanges applies them.
+/// Queues order changes until the till's SubmitChanges applies them. A payment item added here is added
+/// as it is: its payment system is first called when the order is paid.
 /// </summary>
 class EditSession : Resto.Front.Api.IEditSession
 {

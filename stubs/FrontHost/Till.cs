@@ -63,7 +63,8 @@ public sealed class Till : IOperationService, INotificationService, IIntegration
             {
                 try
                 {
-                    Execute(line.Split(' ', 2)[0], line.Contains(' ') ? line.Split(' ', 2)[1] : "");
+                    var words = line.Split(' ', 2);
+                    Execute(words[0], words.Length > 1 ? words[1] : "");
                 }
                 catch (Exception e)
                 {
@@ -310,7 +311,7 @@ public sealed class Till : IOperationService, INotificationService, IIntegration
         Update(order.Id, o => o with { Discounts = [.. o.Discounts, new Discount(Guid.NewGuid(), (DiscountType)discountType, sum)] });
 
     public void DeleteDiscount(IDiscountItem discount, IOrder order, ICredentials credentials) =>
-        Update(order.Id, o => o with { Discounts = [.. o.Discounts.Where(a => a != discount)] });
+        Update(order.Id, o => o with { Discounts = [.. o.Discounts.Where(a => a != (Discount)discount)] });
 
     public void CancelBill(IOrder order, ICredentials credentials) => Update(order.Id, o => o with { Status = OrderStatus.New });
 
