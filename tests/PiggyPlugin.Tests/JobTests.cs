@@ -128,6 +128,7 @@ public class JobTests : TillTest
             Thread.Sleep(300);
         });
         Assert.Equal(2, records.Count);
+        Assert.Equal(2, Newtonsoft.Json.JsonConvert.DeserializeObject<List<PiggyData>>(File.ReadAllText(Path.Combine(DataDirectory, "PiggyData.json"))).Count);
         Assert.Single(Output.Split('\n'), a => a.StartsWith("external operation Sync of Resto.Front.Api.PiggyPlugin on Till 2"));
     }
 }
