@@ -62,7 +62,7 @@ public record Order(Guid Id, OrderStatus Status, IReadOnlyList<ProductItem> Prod
     public IReadOnlyList<IAppliedDiscount> AppliedDiscounts => Discounts;
     public IReadOnlyList<IOrderGuest> Guests { get; } = [new Guest(Guid.NewGuid())];
     public decimal Total => ProductItems.Sum(a => a.Amount * a.Price);
-    public decimal ResultSum => Math.Max(0, Total - Discounts.Sum(a => a.Sum ?? Total * a.Type.Percent / 100));
+    public decimal ResultSum => Math.Max(0, Math.Round(Total - Discounts.Sum(a => a.Sum ?? Total * a.Type.Percent / 100), 2));
     public decimal Due => ResultSum - PaymentItems.Sum(a => a.Sum);
 
     public Order WithPaymentSum(Guid paymentItemId, decimal sum) =>
