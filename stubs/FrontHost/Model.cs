@@ -65,6 +65,8 @@ public record Order(Guid Id, OrderStatus Status, IReadOnlyList<ProductItem> Prod
     public decimal ResultSum => Math.Max(0, Math.Round(Total - Discounts.Sum(a => a.Sum ?? Total * a.Type.Percent / 100), 2));
     public decimal Due => ResultSum - PaymentItems.Sum(a => a.Sum);
 
+    public Order WithPayment(PaymentItem item) => this with { PaymentItems = [.. PaymentItems, item] };
+
     public Order WithPaymentSum(Guid paymentItemId, decimal sum) =>
         this with { PaymentItems = [.. PaymentItems.Select(a => a.Id == paymentItemId ? a with { Sum = sum } : a)] };
 }
@@ -90,7 +92,7 @@ class EditSession : Resto.Front.Api.IEditSession
     public IPaymentItem AddPaymentItem(decimal sum, IPaymentItemAdditionalData additionalData, IPaymentType paymentType, IOrder order)
     {
         var item = new PaymentItem(Guid.NewGuid(), paymentType, sum);
-        Changes.Add((order.Id, o => o with { PaymentItems = [.. o.PaymentItems, item] }));
+        Changes.Add((order.Id, o => o.WithPayment(item)));
         return item;
     }
 

@@ -153,7 +153,7 @@ public sealed class Till : IOperationService, INotificationService, IIntegration
             return;
         }
         var item = new PaymentItem(Guid.NewGuid(), type, Math.Max(0, orders[orderId].Due));
-        Update(orderId, o => o with { PaymentItems = [.. o.PaymentItems, item] });
+        Update(orderId, o => o.WithPayment(item));
         contexts[item.Id] = context;
         Processor(type)?.OnPaymentAdded(orders[orderId], item, cashier, this, null, view, context);
     }
@@ -187,7 +187,7 @@ public sealed class Till : IOperationService, INotificationService, IIntegration
         if (orders[orderId].Due > 0)
         {
             var cash = new PaymentItem(Guid.NewGuid(), seed.PaymentTypes.Find(a => a.PaymentSystemKey == null), orders[orderId].Due);
-            Update(orderId, o => o with { PaymentItems = [.. o.PaymentItems, cash] });
+            Update(orderId, o => o.WithPayment(cash));
         }
         current = null;
         lastClosed = orderId;
