@@ -192,7 +192,7 @@ namespace Resto.Front.Api.PiggyPlugin
         {
             var res = POST(new { contact = uuid, name = Properties.Settings.Default.contact_identifier_name, value = card }, "/api/v3/register/contact-identifiers", out error);
             // Returns the contact embedded in the identifier response, not the identifier itself.
-            return JsonConvert.DeserializeObject<ContactIdentifierResponse>(res)?.data.contact;
+            return JsonConvert.DeserializeObject<ContactIdentifierResponse>(res)?.data?.contact;
         }
 
         /// <summary>

@@ -187,8 +187,13 @@ namespace Resto.Front.Api.PiggyPlugin
             IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
             // Reverses the charge made in Pay, using the transaction uuid stored there as rollback
-            // data.
-            Piggy.CorrectGiftcardTransaction(context.GetRollbackData<GiftcardTransactionResponse>().data.uuid, out var error);
+            // data. An item that a voucher or reward paid has no charge to reverse.
+            var transaction = context.GetRollbackData<GiftcardTransactionResponse>();
+            if (transaction == null)
+            {
+                return;
+            }
+            Piggy.CorrectGiftcardTransaction(transaction.data.uuid, out var error);
             if (!string.IsNullOrEmpty(error))
             {
                 throw new PaymentActionFailedException(error);

@@ -118,6 +118,15 @@ public class JobTests : TillTest
     }
 
     [Fact]
+    public void Return_goes_on_when_a_voucher_paid_part_of_the_order()
+    {
+        Run("add 100", "button", "anna@example.com", "4", "THREE", "close", "return");
+        Assert.Equal(State.Returned, Record.state);
+        Assert.Equal(500, Contact("c-anna").credit_balance.balance);
+        Assert.Equal("REDEEMED", VoucherStatus("THREE"));
+    }
+
+    [Fact]
     public void A_saved_record_is_stored_by_the_other_till_without_being_sent_again()
     {
         Seed.OtherTerminals.Add(new Terminal("Till 2"));

@@ -36,6 +36,14 @@ public class RuleTests : TillTest
     }
 
     [Fact]
+    public void Registering_a_card_that_is_taken_shows_the_refusal()
+    {
+        Run("add 100", "button", "x@example.com", "y", ";1001");
+        Assert.Contains("error: The identifier is empty or already taken", Output);
+        Assert.Null(Record);
+    }
+
+    [Fact]
     public void A_cancelled_dialog_changes_nothing()
     {
         Run("add 100", "button", "", () => Assert.Null(Record), "button", "anna@example.com", "2", "");
