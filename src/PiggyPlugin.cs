@@ -120,7 +120,6 @@ namespace Resto.Front.Api.PiggyPlugin
         private static string Sync(string item)
         {
             Storage.AddData(JsonConvert.DeserializeObject<PiggyData>(item), false);
-            Storage.Save();
             return null;
         }
 

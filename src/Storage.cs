@@ -97,10 +97,7 @@ namespace Resto.Front.Api.PiggyPlugin
         public void AddData(T item, bool sync = true)
         {
             storage.GetData().Add(item);
-            if (sync)
-            {
-                Save(item.orderId);
-            }
+            Save(sync ? item.orderId : (Guid?)null);
         }
 
         public void RemoveData(Guid OrderId)
