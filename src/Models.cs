@@ -101,7 +101,7 @@ namespace Resto.Front.Api.PiggyPlugin
     {
         public object value { get; set; }
 
-        public Attribute attribute { get; set; }
+        public Attribute2 attribute { get; set; }
     }
     public class Attribute2
     {

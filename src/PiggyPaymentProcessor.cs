@@ -45,7 +45,7 @@ namespace Resto.Front.Api.PiggyPlugin
                 // A swiped card's Track2 takes precedence over typed text.
                 var identifier = (result as CardInputDialogResult)?.Track2 ?? (result as StringInputDialogResult)?.Result;
 
-                PluginContext.Log.Info("Giftcard hash: " + identifier);
+                PluginContext.Log.Info("Giftcard read");
 
                 var giftcard = Piggy.FindGiftcard(identifier, out var error);
 
