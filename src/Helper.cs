@@ -17,7 +17,7 @@ namespace Resto.Front.Api.PiggyPlugin
     public static class Helper
     {
         private static readonly ILog _log = PluginContext.Log;
-        internal const string defaultPin = "12344321";
+        internal static string defaultPin => Properties.Settings.Default.pin;
 
 
         public static PiggyData FindClient(Guid orderId, IViewManager vm)
@@ -424,6 +424,7 @@ namespace Resto.Front.Api.PiggyPlugin
             {
                 PluginContext.Log.Info($"Cancel bill");
                 os.CancelBill(order, PluginContext.Operations.AuthenticateByPin(defaultPin));
+                order = PluginContext.Operations.GetOrderById(order.Id);
             }
                 
 
@@ -496,9 +497,9 @@ namespace Resto.Front.Api.PiggyPlugin
             }
             foreach (var v in order.Items)
             {
-                os.DeleteOrderItem(order, v, PluginContext.Operations.AuthenticateByPin(defaultPin));
+                os.DeleteOrderItem(PluginContext.Operations.GetOrderById(order.Id), v, PluginContext.Operations.AuthenticateByPin(defaultPin));
             }
-            AddProductItem(os, order, Properties.Settings.Default.prepaid_article, (decimal)amount.Number);
+            AddProductItem(os, PluginContext.Operations.GetOrderById(order.Id), Properties.Settings.Default.prepaid_article, (decimal)amount.Number);
             PiggyPlugin.Storage.Save();
 
         }
@@ -541,7 +542,7 @@ namespace Resto.Front.Api.PiggyPlugin
                     }
                     else
                     {
-                        reward.type = reward_types_list[0];
+                        reward.type = reward_types_list.FirstOrDefault();
                     }
 
                     try
@@ -683,10 +684,10 @@ namespace Resto.Front.Api.PiggyPlugin
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                PluginContext.Log.Info(Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherExists);
-                vm.ShowErrorPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherExists);
+                PluginContext.Log.Info(ex.Message);
+                vm.ShowErrorPopup(ex.Message);
             }
 
         }
@@ -742,12 +743,17 @@ namespace Resto.Front.Api.PiggyPlugin
                     if (r.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift || r.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount)
                     {
                         Piggy.RewardRedemption(data.contact.uuid, r.uuid, out string error);
+                        if (!IsNullOrEmpty(error))
+                        {
+                            throw new InvalidOperationException(error);
+                        }
                     }
                 }
                 catch (Exception ex)
                 {
                     var df = order.Items.FirstOrDefault(a => a.Id == r.orderItemId);
-                    PluginContext.Operations.DeleteOrderItem(order, df, PluginContext.Operations.AuthenticateByPin(defaultPin));
+                    if (df != null)
+                        PluginContext.Operations.DeleteOrderItem(order, df, PluginContext.Operations.AuthenticateByPin(defaultPin));
                     vm.ShowErrorPopup(ex.Message);
                 }
             }

@@ -51,7 +51,7 @@ namespace Resto.Front.Api.PiggyPlugin
 
         public static Contact FindContactByEmail(string email, out string error)
         {
-            var res = GET($"/api/v3/register/contacts/find-one-by?email={email}", out error);
+            var res = GET($"/api/v3/register/contacts/find-one-by?email={Uri.EscapeDataString(email)}", out error);
             if (!string.IsNullOrEmpty(error))
             {
                 return null;
@@ -100,8 +100,8 @@ namespace Resto.Front.Api.PiggyPlugin
                     var body = new StreamReader(dataStream).ReadToEnd();
                     PluginContext.Log.Info(body);
                     // Prefers the service's own message field, and falls back to the raw body when
-                    // the body has none.
-                    var errorResponse = JsonConvert.DeserializeObject<Response>(body);
+                    // the body has none or is not JSON.
+                    var errorResponse = JsonConvert.DeserializeObject<Response>(body, new JsonSerializerSettings { Error = (s, a) => a.ErrorContext.Handled = true });
                     if (!string.IsNullOrEmpty(errorResponse?.message))
                     {
                         error = errorResponse.message;
@@ -156,7 +156,7 @@ namespace Resto.Front.Api.PiggyPlugin
                 if (dataStream != null)
                 {
                     var body = new StreamReader(dataStream).ReadToEnd();
-                    var errorResponse = JsonConvert.DeserializeObject<Response>(body);
+                    var errorResponse = JsonConvert.DeserializeObject<Response>(body, new JsonSerializerSettings { Error = (s, a) => a.ErrorContext.Handled = true });
                     if (!string.IsNullOrEmpty(errorResponse?.message))
                     {
                         error = errorResponse.message;
@@ -241,12 +241,20 @@ namespace Resto.Front.Api.PiggyPlugin
         internal static List<VoucherData> GetVouchers(string contact_uuid, out string error)
         {
             var res = GET($"/api/v3/register/vouchers?contact_uuid={contact_uuid}", out error);
+            if (!string.IsNullOrEmpty(error))
+            {
+                return null;
+            }
             return JsonConvert.DeserializeObject<VoucherListResponse>(res)?.data;
         }
 
         internal static VoucherResponse FindVoucher(string identifier, out string error)
         {
             var res = GET($"api/v3/register/vouchers/find?code={identifier}", out error);
+            if (!string.IsNullOrEmpty(error))
+            {
+                return null;
+            }
             return JsonConvert.DeserializeObject<VoucherResponse>(res);
         }
     }

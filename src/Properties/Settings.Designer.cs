@@ -165,5 +165,17 @@ namespace Resto.Front.Api.PiggyPlugin.Properties {
                 this["reward_discount"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("12344321")]
+        public string pin {
+            get {
+                return ((string)(this["pin"]));
+            }
+            set {
+                this["pin"] = value;
+            }
+        }
     }
 }

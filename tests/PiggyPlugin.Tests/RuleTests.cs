@@ -28,11 +28,45 @@ public class RuleTests : TillTest
     }
 
     [Fact]
-    public void An_unknown_inactive_or_repeated_voucher_is_refused()
+    public void An_unknown_inactive_or_repeated_voucher_or_one_the_service_cannot_look_up_is_refused_with_its_cause()
     {
-        Run("add 100", "button", "anna@example.com", "4", "NOPE", "button", "4", "USED", "button", "4", "THREE", "button", "4", "THREE");
-        Assert.Equal(3, Output.Split("error: Voucher already exists").Length - 1);
+        Run("add 100", "button", "anna@example.com", "4", "NOPE", "button", "4", "USED", "button", "4", "THREE", "button", "4", "THREE",
+            () => StopServer(), "button", "4", "COOKIE");
+        Assert.Contains("error: Voucher not found", Output);
+        Assert.Contains("error: Voucher state: REDEEMED", Output);
+        Assert.Contains("error: Voucher already exists", Output);
+        Assert.Contains("\nerror: Connection refused", Output);
         Assert.Single(Record.vouchers);
+    }
+
+    [Fact]
+    public void A_reward_with_none_of_the_known_attributes_is_passed_over()
+    {
+        Run("add 100", "button", "anna@example.com", "3", "5");
+        Assert.DoesNotContain("error", Output);
+    }
+
+    [Fact]
+    public void Rewards_the_service_refuses_on_close_show_the_refusal_and_a_gift_is_taken_off()
+    {
+        Run("add 103", "button", "ben@example.com", "3", "1", "n", "button", "3", "3", "", "close");
+        Assert.Equal(2, Output.Split("error: Not enough credits").Length - 1);
+        Assert.Equal(["103 2.00"], Items);
+        Assert.Equal(State.Closed, Record.state);
+    }
+
+    [Fact]
+    public void Billing_again_once_the_guest_is_linked_clears_the_discounts_that_are_not_whitelisted()
+    {
+        Run("add 100", "discount Staff 20%", "discount Silver 5%", "bill", "button", "anna@example.com", "", "bill");
+        Assert.Equal(["Staff 20%", "Gold 10%"], Till.Order.Discounts.Select(a => a.Type.Name));
+    }
+
+    [Fact]
+    public void A_guest_registered_with_a_plus_in_the_email_is_found_by_it()
+    {
+        Run("button", "new+1@example.com", "y", "", "", "close", "button", "new+1@example.com", "");
+        Assert.Equal("new+1@example.com", Record?.contact.email);
     }
 
     [Fact]

@@ -27,6 +27,8 @@ public abstract class TillTest : IAsyncLifetime
 
     public async Task DisposeAsync() => await server.DisposeAsync();
 
+    protected void StopServer() => server.StopAsync().Wait();
+
     protected string Output => output.ToString();
 
     /// <summary>
