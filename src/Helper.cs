@@ -234,25 +234,25 @@ namespace Resto.Front.Api.PiggyPlugin
                         if (IsNullOrEmpty(reward_type))
                         {
                             var variants = new List<string>();
-                            if (reward.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key))
+                            if (reward.attributes.ContainsKey(Properties.Settings.Default.rewards_sku_key))
                             {
-                                if (!IsNullOrEmpty(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key]?.ToString()))
+                                if (!IsNullOrEmpty(reward.attributes[Properties.Settings.Default.rewards_sku_key]?.ToString()))
                                 {
-                                    variants.Add(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift);
+                                    variants.Add(Properties.Resources.RewardAsGift);
                                 }
                             }
-                            if (reward.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_amount_key))
+                            if (reward.attributes.ContainsKey(Properties.Settings.Default.rewards_amount_key))
                             {
-                                if (!IsNullOrEmpty(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_amount_key]?.ToString()))
+                                if (!IsNullOrEmpty(reward.attributes[Properties.Settings.Default.rewards_amount_key]?.ToString()))
                                 {
-                                    variants.Add(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsAmount);
+                                    variants.Add(Properties.Resources.RewardAsAmount);
                                 }
                             }
-                            if (reward.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key))
+                            if (reward.attributes.ContainsKey(Properties.Settings.Default.reward_percent_key))
                             {
-                                if (!IsNullOrEmpty(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key]?.ToString()))
+                                if (!IsNullOrEmpty(reward.attributes[Properties.Settings.Default.reward_percent_key]?.ToString()))
                                 {
-                                    variants.Add(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount);
+                                    variants.Add(Properties.Resources.RewardAsDiscount);
                                 }
                             }
 
@@ -265,25 +265,25 @@ namespace Resto.Front.Api.PiggyPlugin
                                 
                             else
                             {
-                                if (reward.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key))
+                                if (reward.attributes.ContainsKey(Properties.Settings.Default.rewards_sku_key))
                                 {
-                                    if (!IsNullOrEmpty(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key]?.ToString()))
+                                    if (!IsNullOrEmpty(reward.attributes[Properties.Settings.Default.rewards_sku_key]?.ToString()))
                                     {
-                                        reward_type = Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift;
+                                        reward_type = Properties.Resources.RewardAsGift;
                                     }
                                 }
-                                if (reward.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_amount_key))
+                                if (reward.attributes.ContainsKey(Properties.Settings.Default.rewards_amount_key))
                                 {
-                                    if (!IsNullOrEmpty(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_amount_key]?.ToString()))
+                                    if (!IsNullOrEmpty(reward.attributes[Properties.Settings.Default.rewards_amount_key]?.ToString()))
                                     {
-                                        reward_type = Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsAmount;
+                                        reward_type = Properties.Resources.RewardAsAmount;
                                     }
                                 }
-                                if (reward.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key))
+                                if (reward.attributes.ContainsKey(Properties.Settings.Default.reward_percent_key))
                                 {
-                                    if (!IsNullOrEmpty(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key]?.ToString()))
+                                    if (!IsNullOrEmpty(reward.attributes[Properties.Settings.Default.reward_percent_key]?.ToString()))
                                     {
-                                        reward_type = Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount;
+                                        reward_type = Properties.Resources.RewardAsDiscount;
                                     }
                                 }
                             }
@@ -291,7 +291,7 @@ namespace Resto.Front.Api.PiggyPlugin
                             
                         }
 
-                        if (reward_type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift)
+                        if (reward_type == Properties.Resources.RewardAsGift)
                         {
                             if (reward.processed)
                             {
@@ -303,7 +303,7 @@ namespace Resto.Front.Api.PiggyPlugin
                             }
                             if (!reward.processed)
                             {
-                                reward.orderItemId = AddProductItem(os, order,  reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key].ToString());
+                                reward.orderItemId = AddProductItem(os, order,  reward.attributes[Properties.Settings.Default.rewards_sku_key].ToString());
                                 PluginContext.Operations.AddNotificationMessage($"Piggy: Reward applyed: {reward.description}", "Piggy");
                                 if (reward.orderItemId != null)
                                 {
@@ -311,15 +311,15 @@ namespace Resto.Front.Api.PiggyPlugin
                                 }
                             }
                         }
-                        if (reward_type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsAmount)
+                        if (reward_type == Properties.Resources.RewardAsAmount)
                         {
-                            var sum = Math.Min(order.ResultSum, decimal.Parse(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_amount_key].ToString()));
+                            var sum = Math.Min(order.ResultSum, decimal.Parse(reward.attributes[Properties.Settings.Default.rewards_amount_key].ToString()));
                             reward.payment_type = SetType(PiggyPlugin.PaymentType, order.Id, sum, 0, sum,os);
                         }
-                        if (reward_type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount)
+                        if (reward_type == Properties.Resources.RewardAsDiscount)
                         {
-                            var sum = order.ResultSum * decimal.Parse(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key].ToString()) / 100;
-                            PluginContext.Log.Info(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount);
+                            var sum = order.ResultSum * decimal.Parse(reward.attributes[Properties.Settings.Default.reward_percent_key].ToString()) / 100;
+                            PluginContext.Log.Info(Properties.Resources.RewardAsDiscount);
                             SetDiscount(PiggyPlugin.Discount, order, os,sum, false);
                         }
 
@@ -334,17 +334,17 @@ namespace Resto.Front.Api.PiggyPlugin
                         var voucher_type = voucher.type;
                         if (IsNullOrEmpty(voucher_type))
                         {
-                            if (voucher.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key) && !IsNullOrEmpty(voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key]) && voucher.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_amount_key) && !IsNullOrEmpty(voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_amount_key]))
+                            if (voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_sku_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_sku_key]) && voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_amount_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_amount_key]))
                             {
                                 voucher_type = vm.ShowChooserPopup("Choose how to use voucher", new List<string> { "Voucher as Gift", "Voucher as amount" }, a => a);
                             }
                             else
                             {
-                                if (voucher.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key) && !IsNullOrEmpty(voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key]))
+                                if (voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_sku_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_sku_key]))
                                 {
                                     voucher_type = "Voucher as Gift";
                                 }
-                                if (voucher.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_amount_key) && !IsNullOrEmpty(voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_amount_key]))
+                                if (voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_amount_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_amount_key]))
                                 {
                                     voucher_type = "Voucher as amount";
                                 }
@@ -367,7 +367,7 @@ namespace Resto.Front.Api.PiggyPlugin
                             if (!voucher.processed)
                             {
 
-                                voucher.orderItemId = AddProductItem(os,order, voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key]);
+                                voucher.orderItemId = AddProductItem(os,order, voucher.attributes[Properties.Settings.Default.voucher_sku_key]);
                                 if (voucher.orderItemId != null)
                                 {
                                     voucher.processed = true;
@@ -376,7 +376,7 @@ namespace Resto.Front.Api.PiggyPlugin
                         }
                         if (voucher_type == "Voucher as amount")
                         {
-                            var sum = Math.Min(order.ResultSum, decimal.Parse(voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_amount_key]));
+                            var sum = Math.Min(order.ResultSum, decimal.Parse(voucher.attributes[Properties.Settings.Default.voucher_amount_key]));
                             voucher.payment_type = SetType(PiggyPlugin.PaymentType, order.Id, sum, 0, sum,os);
                         }
 
@@ -519,14 +519,14 @@ namespace Resto.Front.Api.PiggyPlugin
 
             var reward_types = new Dictionary<string, (string, Newtonsoft.Json.Linq.JToken)>
             {
-                { Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key, (Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift, string.Empty) },
-                { Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_amount_key, (Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsAmount, string.Empty) },
-                { Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key, (Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount, string.Empty) }
+                { Properties.Settings.Default.rewards_sku_key, (Properties.Resources.RewardAsGift, string.Empty) },
+                { Properties.Settings.Default.rewards_amount_key, (Properties.Resources.RewardAsAmount, string.Empty) },
+                { Properties.Settings.Default.reward_percent_key, (Properties.Resources.RewardAsDiscount, string.Empty) }
             };
 
             foreach (var v in order.Items)
             {
-                var reward = vm.ShowChooserPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.ChooseReward, rewards, a => a.title, null);
+                var reward = vm.ShowChooserPopup(Properties.Resources.ChooseReward, rewards, a => a.title, null);
                 if(reward == null)
                 {
                     return;
@@ -547,12 +547,12 @@ namespace Resto.Front.Api.PiggyPlugin
 
                     try
                     {
-                        if (reward.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift)
+                        if (reward.type == Properties.Resources.RewardAsGift)
                         {
-                            PluginContext.Log.Info($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift}");
-                            reward.orderItemId = AddProductItem(os, order, reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.rewards_sku_key].ToString());
+                            PluginContext.Log.Info($"{Properties.Resources.RewardAsGift}");
+                            reward.orderItemId = AddProductItem(os, order, reward.attributes[Properties.Settings.Default.rewards_sku_key].ToString());
                             reward.processed = reward.orderItemId != null;
-                            if (reward.processed && vm.ShowYesNoPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardRedeemedSuccesfully,Resto.Front.Api.PiggyPlugin.Properties.Resources.ChooseAnotherReward))
+                            if (reward.processed && vm.ShowYesNoPopup(Properties.Resources.RewardRedeemedSuccesfully,Properties.Resources.ChooseAnotherReward))
                             {
                                 data.rewards.Add(reward);
                                 PiggyPlugin.Storage.Save();
@@ -560,19 +560,19 @@ namespace Resto.Front.Api.PiggyPlugin
                             }
 
                         }
-                        else if (reward.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsAmount)
+                        else if (reward.type == Properties.Resources.RewardAsAmount)
                         {
-                            PluginContext.Log.Info($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsAmount}");
-                            PluginContext.Operations.AddNotificationMessage($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardApplyed} {reward.description}",Resto.Front.Api.PiggyPlugin.Properties.Resources.Piggy);
+                            PluginContext.Log.Info($"{Properties.Resources.RewardAsAmount}");
+                            PluginContext.Operations.AddNotificationMessage($"{Properties.Resources.RewardApplyed} {reward.description}",Properties.Resources.Piggy);
                         }
-                        else if (reward.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount)
+                        else if (reward.type == Properties.Resources.RewardAsDiscount)
                         {
-                            PluginContext.Log.Info($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount}");
+                            PluginContext.Log.Info($"{Properties.Resources.RewardAsDiscount}");
 
-                            PluginContext.Operations.AddNotificationMessage($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardApplyed} {reward.description}", Resto.Front.Api.PiggyPlugin.Properties.Resources.Piggy);
+                            PluginContext.Operations.AddNotificationMessage($"{Properties.Resources.RewardApplyed} {reward.description}", Properties.Resources.Piggy);
 
-                            var sum = order.ResultSum * decimal.Parse(reward.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.reward_percent_key].ToString()) / 100;
-                            PluginContext.Log.Info($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount}");
+                            var sum = order.ResultSum * decimal.Parse(reward.attributes[Properties.Settings.Default.reward_percent_key].ToString()) / 100;
+                            PluginContext.Log.Info($"{Properties.Resources.RewardAsDiscount}");
                             SetDiscount(PiggyPlugin.Discount, order, os, sum, false);
                         }
                         data.rewards.Add(reward);
@@ -593,20 +593,20 @@ namespace Resto.Front.Api.PiggyPlugin
         {
             var voucherDetails = new Dictionary<string, string>
             {
-                { Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key, Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherAsGift },
-                { Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_amount_key, Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherAsAmount }
+                { Properties.Settings.Default.voucher_sku_key, Properties.Resources.VoucherAsGift },
+                { Properties.Settings.Default.voucher_amount_key, Properties.Resources.VoucherAsAmount }
             };
 
-            var voucherInput = vm.ShowExtendedKeyboardDialog(Resto.Front.Api.PiggyPlugin.Properties.Resources.EnterOrScanVoucher, "", true);
+            var voucherInput = vm.ShowExtendedKeyboardDialog(Properties.Resources.EnterOrScanVoucher, "", true);
             if (voucherInput == null)
                 return;
             try
             {
                 var voucher_string = (voucherInput as StringInputDialogResult)?.Result ?? (voucherInput as CardInputDialogResult)?.Track2;
-                PluginContext.Log.Info($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.Voucher}: {voucher_string}");
+                PluginContext.Log.Info($"{Properties.Resources.Voucher}: {voucher_string}");
                 if (data.vouchers != null && data.vouchers.Any(x => x.code == voucher_string))
                 {
-                    throw new KeyNotFoundException(Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherExists);
+                    throw new KeyNotFoundException(Properties.Resources.VoucherExists);
                 }
                 var res = Piggy.FindVoucher(voucher_string, out string error);
                 if (!string.IsNullOrEmpty(error))
@@ -621,7 +621,7 @@ namespace Resto.Front.Api.PiggyPlugin
 
                 var availableVoucherAttributes = voucher.attributes.Where(x => voucherDetails.ContainsKey(x.Key) && !string.IsNullOrEmpty(x.Value)) .ToList();
                 voucher.type =  availableVoucherAttributes.Count > 1
-                    ? vm.ShowChooserPopup($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.Voucher}:", voucherDetails.Select(x => x.Value).ToList(), a => a)
+                    ? vm.ShowChooserPopup($"{Properties.Resources.Voucher}:", voucherDetails.Select(x => x.Value).ToList(), a => a)
                         : availableVoucherAttributes.Count == 1
                             ? voucherDetails[availableVoucherAttributes[0].Key]
                             : string.Empty;
@@ -633,21 +633,21 @@ namespace Resto.Front.Api.PiggyPlugin
 
                 if (data.vouchers == null)
                     data.vouchers = new List<VoucherData>();
-                if (voucher.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherAsGift)
+                if (voucher.type == Properties.Resources.VoucherAsGift)
                 {
-                    if (!voucher.attributes.ContainsKey(Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key))
+                    if (!voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_sku_key))
                     {
-                        vm.ShowErrorPopup($"Cant find key {Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key}");
+                        vm.ShowErrorPopup($"Cant find key {Properties.Settings.Default.voucher_sku_key}");
                         return;
                     }
 
-                    var p = PluginContext.Operations.GetAllProducts().FirstOrDefault(a => a.Number == voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key]);
+                    var p = PluginContext.Operations.GetAllProducts().FirstOrDefault(a => a.Number == voucher.attributes[Properties.Settings.Default.voucher_sku_key]);
                     if (p == null)
                     {
-                        error = $"Cannot found product by article {voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key]}";
+                        error = $"Cannot found product by article {voucher.attributes[Properties.Settings.Default.voucher_sku_key]}";
                         vm.ShowErrorPopup(error);
                     }
-                    var order_item_id = AddProductItem(os, order, voucher.attributes[Resto.Front.Api.PiggyPlugin.Properties.Settings.Default.voucher_sku_key]);
+                    var order_item_id = AddProductItem(os, order, voucher.attributes[Properties.Settings.Default.voucher_sku_key]);
 
 
                     if (!string.IsNullOrEmpty(error))
@@ -656,7 +656,7 @@ namespace Resto.Front.Api.PiggyPlugin
                     }
 
                     data.vouchers.Add(voucher);
-                    PluginContext.Log.Info(Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift + ": " + error);
+                    PluginContext.Log.Info(Properties.Resources.RewardAsGift + ": " + error);
                     if (!IsNullOrEmpty(error))
                     {
                         var df = order.Items.FirstOrDefault(a=>a.Id == order_item_id);
@@ -665,21 +665,21 @@ namespace Resto.Front.Api.PiggyPlugin
                     }
                     else
                     {
-                        PluginContext.Operations.AddNotificationMessage($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.Piggy}: {Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherApplyed} {voucher.description}", Resto.Front.Api.PiggyPlugin.Properties.Resources.Piggy);
-                        PluginContext.Log.Info(Resto.Front.Api.PiggyPlugin.Properties.Resources.AddReward);
+                        PluginContext.Operations.AddNotificationMessage($"{Properties.Resources.Piggy}: {Properties.Resources.VoucherApplyed} {voucher.description}", Properties.Resources.Piggy);
+                        PluginContext.Log.Info(Properties.Resources.AddReward);
                         voucher.orderItemId = order_item_id;
                         if (voucher.orderItemId != null)
                         {
                             voucher.processed = true;
-                            vm.ShowOkPopup(Resto.Front.Api.PiggyPlugin.Properties.Resources.Success, Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardRedeemedSuccesfully);
+                            vm.ShowOkPopup(Properties.Resources.Success, Properties.Resources.RewardRedeemedSuccesfully);
                             return;
                         }
                     }
                 }
 
-                if (voucher.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherAsAmount)
+                if (voucher.type == Properties.Resources.VoucherAsAmount)
                 {
-                    PluginContext.Operations.AddNotificationMessage($"{Resto.Front.Api.PiggyPlugin.Properties.Resources.Piggy}: {Resto.Front.Api.PiggyPlugin.Properties.Resources.VoucherApplyed} {voucher.description}", Resto.Front.Api.PiggyPlugin.Properties.Resources.Piggy);
+                    PluginContext.Operations.AddNotificationMessage($"{Properties.Resources.Piggy}: {Properties.Resources.VoucherApplyed} {voucher.description}", Properties.Resources.Piggy);
                     data.vouchers.Add(voucher);
                 }
 
@@ -703,11 +703,11 @@ namespace Resto.Front.Api.PiggyPlugin
         {
             var commands = new string[]
             {
-                Resto.Front.Api.PiggyPlugin.Properties.Resources.Earn,
-                Resto.Front.Api.PiggyPlugin.Properties.Resources.TopUpPrepaidCard,
-                Resto.Front.Api.PiggyPlugin.Properties.Resources.ListRewards,
-                Resto.Front.Api.PiggyPlugin.Properties.Resources.AddVoucher,
-                Resto.Front.Api.PiggyPlugin.Properties.Resources.CheckOut
+                Properties.Resources.Earn,
+                Properties.Resources.TopUpPrepaidCard,
+                Properties.Resources.ListRewards,
+                Properties.Resources.AddVoucher,
+                Properties.Resources.CheckOut
             };
 
             
@@ -740,7 +740,7 @@ namespace Resto.Front.Api.PiggyPlugin
             {
                 try
                 {
-                    if (r.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsGift || r.type == Resto.Front.Api.PiggyPlugin.Properties.Resources.RewardAsDiscount)
+                    if (r.type == Properties.Resources.RewardAsGift || r.type == Properties.Resources.RewardAsDiscount)
                     {
                         Piggy.RewardRedemption(data.contact.uuid, r.uuid, out string error);
                         if (!IsNullOrEmpty(error))
