@@ -144,7 +144,7 @@ namespace Resto.Front.Api.PiggyPlugin
                     return;
                 foreach (var ad in order.AppliedDiscounts)
                 {
-                    var discountTypeName = ad.Discount.DiscountType.Name.ToString();
+                    var discountTypeName = ad.Discount.DiscountType.Name;
                     if (allowedDiscountTypes.Contains(discountTypeName))
                     {
                         _log.DebugInfo($"Without cancelling this discount", discountTypeName);
@@ -304,7 +304,7 @@ namespace Resto.Front.Api.PiggyPlugin
                             if (!reward.processed)
                             {
                                 reward.orderItemId = AddProductItem(os, order,  reward.attributes[Properties.Settings.Default.rewards_sku_key].ToString());
-                                PluginContext.Operations.AddNotificationMessage($"Piggy: Reward applyed: {reward.description}", "Piggy");
+                                PluginContext.Operations.AddNotificationMessage($"Piggy: Reward applyed: {reward.description}", Properties.Resources.Piggy);
                                 if (reward.orderItemId != null)
                                 {
                                     reward.processed = true;
@@ -336,17 +336,17 @@ namespace Resto.Front.Api.PiggyPlugin
                         {
                             if (voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_sku_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_sku_key]) && voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_amount_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_amount_key]))
                             {
-                                voucher_type = vm.ShowChooserPopup("Choose how to use voucher", new List<string> { "Voucher as Gift", "Voucher as amount" }, a => a);
+                                voucher_type = vm.ShowChooserPopup("Choose how to use voucher", new List<string> { Properties.Resources.VoucherAsGift, Properties.Resources.VoucherAsAmount }, a => a);
                             }
                             else
                             {
                                 if (voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_sku_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_sku_key]))
                                 {
-                                    voucher_type = "Voucher as Gift";
+                                    voucher_type = Properties.Resources.VoucherAsGift;
                                 }
                                 if (voucher.attributes.ContainsKey(Properties.Settings.Default.voucher_amount_key) && !IsNullOrEmpty(voucher.attributes[Properties.Settings.Default.voucher_amount_key]))
                                 {
-                                    voucher_type = "Voucher as amount";
+                                    voucher_type = Properties.Resources.VoucherAsAmount;
                                 }
                             }
                         }
@@ -354,7 +354,7 @@ namespace Resto.Front.Api.PiggyPlugin
 
 
 
-                        if (voucher_type == "Voucher as Gift")
+                        if (voucher_type == Properties.Resources.VoucherAsGift)
                         {
                             if (voucher.processed)
                             {
@@ -374,7 +374,7 @@ namespace Resto.Front.Api.PiggyPlugin
                                 }
                             }
                         }
-                        if (voucher_type == "Voucher as amount")
+                        if (voucher_type == Properties.Resources.VoucherAsAmount)
                         {
                             var sum = Math.Min(order.ResultSum, decimal.Parse(voucher.attributes[Properties.Settings.Default.voucher_amount_key]));
                             voucher.payment_type = SetType(PiggyPlugin.PaymentType, order.Id, sum, 0, sum,os);
