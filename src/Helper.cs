@@ -395,12 +395,12 @@ namespace Resto.Front.Api.PiggyPlugin
             }
         }
 
-        private static Guid? AddProductItem(IOperationService os,IOrder order, string external_property, decimal price = 0)
+        private static Guid? AddProductItem(IOperationService os,IOrder order, string article, decimal price = 0)
         {
-            var p = PluginContext.Operations.GetAllProducts().FirstOrDefault(a => a.Number == external_property);
+            var p = PluginContext.Operations.GetAllProducts().FirstOrDefault(a => a.Number == article);
             if (p == null)
             {
-                throw new KeyNotFoundException("Cannot fund product by article " + external_property);
+                throw new KeyNotFoundException("Cannot fund product by article " + article);
             }
             PluginContext.Log.Info($"$Find prodct {p.Name}");
             var oi = os.AddOrderProductItem(1, p, order,order.Guests.FirstOrDefault(),null,os.AuthenticateByPin(defaultPin),OrderItemCourse.Auto,price);
@@ -659,8 +659,8 @@ namespace Resto.Front.Api.PiggyPlugin
                     PluginContext.Log.Info(Properties.Resources.RewardAsGift + ": " + error);
                     if (!IsNullOrEmpty(error))
                     {
-                        var df = order.Items.FirstOrDefault(a=>a.Id == order_item_id);
-                        os.DeleteOrderItem(order, df, os.AuthenticateByPin(defaultPin));
+                        var orderItem = order.Items.FirstOrDefault(a=>a.Id == order_item_id);
+                        os.DeleteOrderItem(order, orderItem, os.AuthenticateByPin(defaultPin));
                         vm.ShowErrorPopup(error);
                     }
                     else
@@ -697,7 +697,7 @@ namespace Resto.Front.Api.PiggyPlugin
             PiggyPlugin.Storage.RemoveData(order.Id);
             PiggyPlugin.Storage.Save();
         }
-        internal delegate void CommandHadlerDelegate(IOrder order, IViewManager vm, IOperationService os, PiggyData data);
+        internal delegate void CommandHandlerDelegate(IOrder order, IViewManager vm, IOperationService os, PiggyData data);
 
         internal static void ShowClientWindow(Guid orderId, IViewManager vm, IOperationService os, PiggyData data)
         {
@@ -711,7 +711,7 @@ namespace Resto.Front.Api.PiggyPlugin
             };
 
             
-            var handlers = new CommandHadlerDelegate[]
+            var handlers = new CommandHandlerDelegate[]
             {
                 Earn,
                 TopUpPrepaidCard,
@@ -751,9 +751,9 @@ namespace Resto.Front.Api.PiggyPlugin
                 }
                 catch (Exception ex)
                 {
-                    var df = order.Items.FirstOrDefault(a => a.Id == r.orderItemId);
-                    if (df != null)
-                        PluginContext.Operations.DeleteOrderItem(order, df, PluginContext.Operations.AuthenticateByPin(defaultPin));
+                    var orderItem = order.Items.FirstOrDefault(a => a.Id == r.orderItemId);
+                    if (orderItem != null)
+                        PluginContext.Operations.DeleteOrderItem(order, orderItem, PluginContext.Operations.AuthenticateByPin(defaultPin));
                     vm.ShowErrorPopup(ex.Message);
                 }
             }

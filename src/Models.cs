@@ -101,9 +101,9 @@ namespace Resto.Front.Api.PiggyPlugin
     {
         public object value { get; set; }
 
-        public Attribute2 attribute { get; set; }
+        public AttributeDefinition attribute { get; set; }
     }
-    public class Attribute2
+    public class AttributeDefinition
     {
         public int id { get; set; }
         public string type { get; set; }

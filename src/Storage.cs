@@ -163,7 +163,7 @@ namespace Resto.Front.Api.PiggyPlugin
             }
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }
